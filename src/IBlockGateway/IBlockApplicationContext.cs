@@ -72,7 +72,7 @@ namespace iBlockGateway
           typeof(NotifyIcon).GetMethod("ShowContextMenu",
                                        System.Reflection.BindingFlags.Instance |
                                        System.Reflection.BindingFlags.NonPublic);
-        mi.Invoke(notifyIcon, null);
+        mi?.Invoke(notifyIcon, null);
       }
     }
 
