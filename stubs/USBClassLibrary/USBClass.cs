@@ -33,8 +33,12 @@ namespace USBClassLibrary
 
         public static bool GetUSBDevice(uint vid, uint pid, ref List<DeviceProperties> deviceList, bool getCOMPort)
         {
-            string deviceFile = DeviceFolder == null ? null : Path.Combine(DeviceFolder, string.Format("{0:x4}_{1:x4}", vid, pid));
-            if (deviceFile == null || !File.Exists(deviceFile))
+            if (DeviceFolder == null)
+            {
+                return false;
+            }
+            string deviceFile = Path.Combine(DeviceFolder, string.Format("{0:x4}_{1:x4}", vid, pid));
+            if (!File.Exists(deviceFile))
             {
                 return false;
             }
@@ -48,6 +52,7 @@ namespace USBClassLibrary
         /// </summary>
         public void RegisterForDeviceChange(bool register, Form form)
         {
+            // reading Handle creates the form's window, which WM_DEVICECHANGE and the watcher's events need
             IntPtr windowHandle = form.Handle;
             if (register && DeviceFolder != null)
             {
@@ -60,15 +65,20 @@ namespace USBClassLibrary
 
         public void ProcessWindowsMessage(int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == WM_DEVICECHANGE && wParam.ToInt32() == DBT_DEVICEARRIVAL)
+            if (msg != WM_DEVICECHANGE)
             {
-                Raise(USBDeviceAttached);
-                handled = true;
+                return;
             }
-            else if (msg == WM_DEVICECHANGE && wParam.ToInt32() == DBT_DEVICEREMOVECOMPLETE)
+            switch (wParam.ToInt32())
             {
-                Raise(USBDeviceRemoved);
-                handled = true;
+                case DBT_DEVICEARRIVAL:
+                    Raise(USBDeviceAttached);
+                    handled = true;
+                    break;
+                case DBT_DEVICEREMOVECOMPLETE:
+                    Raise(USBDeviceRemoved);
+                    handled = true;
+                    break;
             }
         }
 
