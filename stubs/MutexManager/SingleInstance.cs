@@ -1,13 +1,14 @@
 // Replacement of the MutexManager helper library, which no registry serves.
 // Mono does not share named mutexes between processes, so the single instance is held by an
-// exclusive lock on a file in the temp folder, which Mono and Windows honour across processes.
+// exclusive lock on the user's file in the temp folder, which Mono and Windows honour across processes.
+using System;
 using System.IO;
 
 namespace MutexManager
 {
     public static class SingleInstance
     {
-        private static readonly string LockFileName = Path.Combine(Path.GetTempPath(), "iBlockGateway.lock");
+        private static readonly string LockFileName = Path.Combine(Path.GetTempPath(), "iBlockGateway." + Environment.UserName + ".lock");
         private static FileStream lockFile;
 
         public static bool Start()
