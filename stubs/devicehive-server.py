@@ -30,7 +30,7 @@ class Handler(BaseHTTPRequestHandler):
         device = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))))
         devices[device_id] = device
         print("PUT device", device_id, json.dumps(device, ensure_ascii=False), flush=True)
-        self.reply(200, json.dumps(device).encode())
+        self.reply(200)
 
     def do_GET(self):
         device_id = self.device_id()

@@ -39,7 +39,7 @@ namespace iBlockGateway
       }
       catch (Exception e)
       {
-        notifyIcon.Text = e.Message;
+        notifyIcon.Text = e.Message.Length < 64 ? e.Message : e.Message.Substring(0, 63);
         notifyIcon.Visible = true;
       }
 

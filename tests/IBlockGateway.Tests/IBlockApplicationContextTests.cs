@@ -59,8 +59,7 @@ namespace iBlockGateway.Tests
   public class IBlockApplicationContextTests : IClassFixture<ServerFixture>, IDisposable
   {
     private const string DeviceFile = "0483_5740";
-    // Mono's registry lets a closed key drop the values that the other open keys of its path read, and a
-    // gateway's registry closes its keys when finalized: no gateway of these tests is finalized while they run
+    // Mono's registry drops the values of a path's open keys when one of its keys is finalized: keep gateways alive
     private static readonly List<object> KeptAlive = new List<object>();
     private readonly ServerFixture server;
     private readonly string usbDevices = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -182,16 +181,18 @@ namespace iBlockGateway.Tests
       Assert.Equal(first.gatewayService.DeviceGuid, second.gatewayService.DeviceGuid);
     }
 
-    [Fact]
-    public void ServerDownShowsTheErrorAsTooltip()
+    [Theory]
+    [InlineData("http://")]
+    [InlineData("")] // with no scheme, the error is longer than a tooltip
+    public void ServerDownShowsTheErrorAsTooltip(string scheme)
     {
-      iblockKey.SetValue("service_url", "http://127.0.0.1:" + ServerFixture.FreePort() + "/api/rest");
+      iblockKey.SetValue("service_url", scheme + "127.0.0.1:" + ServerFixture.FreePort() + "/api/rest");
       Plug(DeviceFile, "COM7");
 
       context = new IBlockApplicationContext();
 
       var error = Assert.Throws<WebException>(() => Gateway.start());
-      Assert.Equal(error.Message, NotifyIcon.Text);
+      Assert.Equal(error.Message.Substring(0, Math.Min(63, error.Message.Length)), NotifyIcon.Text);
       Assert.False(Gateway.checkStatus());
     }
 
