@@ -29,8 +29,8 @@ namespace iBlockGateway
             this.notifyIcon = notifyIcon;
             iBlockReg = new IBlockRegistry();
             deviceService = new RestfulDeviceService(iBlockReg.getServiceURL(), false);
-            Network device = new Network(iBlockReg.getNetworkName(), iBlockReg.getNetworkDescription());
-            gatewayService = new GatewayService(deviceService, device);
+            Network network = new Network(iBlockReg.getNetworkName(), iBlockReg.getNetworkDescription());
+            gatewayService = new GatewayService(deviceService, network);
             if (iBlockReg.getDeviceGUID() != null)
             {
                 gatewayService.DeviceGuid = Guid.Parse(iBlockReg.getDeviceGUID());
